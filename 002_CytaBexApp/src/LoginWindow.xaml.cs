@@ -299,6 +299,7 @@ public partial class LoginWindow : Window
 
         // Updater was started successfully — shut down the launcher so the updater can
         // replace the main executable.
+        PersistUpdateAttemptStamp(manifest.LatestVersion);
         App.Log("Update started — shutting down launcher to let updater replace files.");
         Application.Current.Shutdown();
         return false;
