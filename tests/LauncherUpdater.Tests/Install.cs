@@ -21,6 +21,7 @@ internal sealed class Install
     public const string Crashing = "#!/bin/sh\nexit 1\n";
 
     public static readonly string RepoRoot = FindRepoRoot();
+    private static readonly string StubCertificate = Path.Combine(RepoRoot, "stubs", "UpdateHost", "localhost");
     private static readonly ConcurrentDictionary<string, byte[]> Files = new();
     private static readonly Lazy<string> BaseUrl = new(StartHost);
 
@@ -30,14 +31,14 @@ internal sealed class Install
     public string UpdaterTemp => Path.Combine(Root, "tmp", "CytaBexUpdater");
     public string Log => File.ReadAllText(Path.Combine(Root, "data", "CytaBex", "updater.log"));
 
-    public Install(string oldLauncher = "old launcher")
+    public Install()
     {
         Directory.CreateDirectory(Dir);
         Directory.CreateDirectory(Path.Combine(Root, "tmp"));
         Directory.CreateDirectory(Path.Combine(Root, "data"));
         foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "LauncherUpdater*").Where(f => !Path.GetFileName(f).Contains(".Tests")))
             File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
-        File.WriteAllText(Launcher, oldLauncher);
+        File.WriteAllText(Launcher, "old launcher");
     }
 
     /// <summary>Serves the content on the loopback HTTPS host and returns its URL.</summary>
@@ -79,7 +80,7 @@ internal sealed class Install
         start.Environment["XDG_DATA_HOME"] = Path.Combine(Root, "data");
         start.Environment["TMPDIR"] = Path.Combine(Root, "tmp");
         start.Environment["WF_UPDATER_ALLOWED_HOSTS"] = "localhost";
-        start.Environment["SSL_CERT_FILE"] = Path.Combine(RepoRoot, "stubs", "UpdateHost", "localhost.crt");
+        start.Environment["SSL_CERT_FILE"] = StubCertificate + ".crt";
         start.Environment["PATH"] = Path.Combine(RepoRoot, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
 
         using var process = Process.Start(start)!;
@@ -100,9 +101,7 @@ internal sealed class Install
 
     private static string StartHost()
     {
-        var certificate = X509Certificate2.CreateFromPemFile(
-            Path.Combine(RepoRoot, "stubs", "UpdateHost", "localhost.crt"),
-            Path.Combine(RepoRoot, "stubs", "UpdateHost", "localhost.key"));
+        var certificate = X509Certificate2.CreateFromPemFile(StubCertificate + ".crt", StubCertificate + ".key");
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, listen => listen.UseHttps(certificate)));
