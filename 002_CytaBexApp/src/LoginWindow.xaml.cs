@@ -199,6 +199,7 @@ public partial class LoginWindow : Window
         catch (Exception ex)
         {
             App.Log("Auto-login refresh network error: " + ex);
+            return false;
         }
 
         try
@@ -250,7 +251,8 @@ public partial class LoginWindow : Window
             return false;
         }
 
-        if (!TryParseLauncherVersion(manifest.MinimumSupportedVersion, out var minVersion))
+        var hasMinimum = TryParseLauncherVersion(manifest.MinimumSupportedVersion, out var minVersion);
+        if (!hasMinimum)
         {
             minVersion = latestVersion;
         }
@@ -262,7 +264,7 @@ public partial class LoginWindow : Window
 
         await RefreshPreLauncherFilesIfNeededAsync(manifest);
 
-        var mustUpdate = manifest.Mandatory && (isBelowMinimum || isBehindLatest) && !alreadyAttempted;
+        var mustUpdate = (manifest.Mandatory ? isBelowMinimum || isBehindLatest : hasMinimum && isBelowMinimum) && !alreadyAttempted;
         if (mustUpdate)
         {
             if (IsCurrentExecutableHashMatching(manifest.Sha256))
@@ -1402,6 +1404,7 @@ public partial class LoginWindow : Window
             closeLoginTimer.Tick += (_, _) =>
             {
                 closeLoginTimer.Stop();
+                if (IsVisible) return; // MainWindow closed early and this window was shown again for recovery
                 handoffStabilized = true;
                 App.Log("MainWindow handoff stabilized, closing LoginWindow.");
                 Close();
