@@ -17,7 +17,7 @@ public static class BuildMetadata
     public static string GetDisplayStamp(string? latestVersion, long publishedAt)
     {
         var current = GetLauncherVersion();
-        var stamp = $"v{current.Major}.{current.Minor}.{Math.Max(current.Build, 0)}";
+        var stamp = $"v{current.Major}.{current.Minor}.{current.Build}";
         if (!string.IsNullOrWhiteSpace(latestVersion))
         {
             stamp += " | latest " + latestVersion.Trim();
