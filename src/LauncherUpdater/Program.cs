@@ -95,7 +95,7 @@ internal class Program
             var isZipArtifact = downloadExtension.Equals(".zip", StringComparison.OrdinalIgnoreCase);
             if (isZipArtifact)
             {
-                // SEC-H3: inspect every entry BEFORE anything touches the filesystem.
+                // Inspect every entry BEFORE anything touches the filesystem.
                 Log("Validating ZIP entries before extraction...");
                 var zipError = FindUnsafeZipEntry(tempDownloadPath);
                 if (zipError is not null)
@@ -110,7 +110,7 @@ internal class Program
             // GetDirectoryName returns null only for a root path, which is why there is a
             // fallback.
             var targetDirectory = Path.GetDirectoryName(targetFile) ?? AppContext.BaseDirectory;
-            var backupPath = targetFile + ".bak"; // QA-14: single .bak (beside installed EXE)
+            var backupPath = targetFile + ".bak"; // Single .bak (beside installed EXE)
 
             Log("Waiting for old launcher to exit (PID " + (parentPid?.ToString() ?? "none") + ")...");
             await WaitForProcessExitAsync(parentPid, TimeSpan.FromSeconds(15));
@@ -163,7 +163,7 @@ internal class Program
             // skipped and the update is treated as successful.
             var started = StartUpdatedLauncher(targetFile, versionText);
 
-            // SEC-H3: verify health — don't accept a launcher that crashed immediately.
+            // Verify health — don't accept a launcher that crashed immediately.
             if (started is not null && IsExecutable(targetFile))
             {
                 Log("Waiting for new launcher to prove it started (up to 30 s)...");
@@ -264,7 +264,7 @@ internal class Program
                 Timeout = TimeSpan.FromMinutes(30)
             };
 
-            // SEC-M1: follow redirects manually so every hop is HTTPS + allowlisted
+            // Follow redirects manually so every hop is HTTPS + allowlisted
             // (otherwise an allowlisted origin could bounce the download elsewhere).
             var currentUrl = url;
             const int maxRedirects = 5;
@@ -313,7 +313,7 @@ internal class Program
     }
 
     /// <summary>
-    /// SEC-H3: returns a description of the first absolute, drive-letter or traversal entry,
+    /// Returns a description of the first absolute, drive-letter or traversal entry,
     /// or null when every entry is safe to extract.
     /// </summary>
     private static string? FindUnsafeZipEntry(string zipPath)
@@ -435,7 +435,7 @@ internal class Program
     }
 
     /// <summary>
-    /// SEC-M1: explicit HTTPS host allowlist. Defaults to peltatix.eu (+ subdomains);
+    /// Explicit HTTPS host allowlist. Defaults to peltatix.eu (+ subdomains);
     /// IP literals are always refused. WF_UPDATER_ALLOWED_HOSTS replaces the default hosts.
     /// </summary>
     internal static bool IsAllowedUpdateHost(string? host)
@@ -606,7 +606,7 @@ internal class Program
 
     internal static void CopyDirectory(string sourceDirectory, string targetDirectory)
     {
-        // SEC-M1: fixed target-dir layout — files copy onto their own names and the
+        // Fixed target-dir layout — files copy onto their own names and the
         // launcher EXE is replaceable in place. The updater's own modules are never
         // overwritten (cannot overwrite the process image that is currently executing).
         var processPath = Environment.ProcessPath;
@@ -715,12 +715,12 @@ internal class Program
         return Process.Start(startInfo);
     }
 
-    /// <summary>SEC-H3: an .exe target implies an executable package — health-check it.</summary>
+    /// <summary>An .exe target implies an executable package — health-check it.</summary>
     internal static bool IsExecutable(string path) =>
         Path.GetExtension(path).Equals(".exe", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// SEC-H3: wait up to <paramref name="window"/> for the new launcher to stay alive.
+    /// Wait up to <paramref name="window"/> for the new launcher to stay alive.
     /// An exit inside the window means the new binary crashed — signal the rollback path.
     /// </summary>
     internal static async Task<bool> WaitForHealthyLauncherAsync(Process process, TimeSpan window)

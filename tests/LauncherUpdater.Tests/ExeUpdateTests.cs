@@ -7,7 +7,7 @@ public class ExeUpdateTests
     private static readonly byte[] Healthy = Encoding.UTF8.GetBytes(Install.Healthy);
 
     [Fact]
-    public async Task U1_ReplacesTheLauncherWithAnExeDownloadedThroughARedirect()
+    public async Task ReplacesTheLauncherWithAnExeDownloadedThroughARedirect()
     {
         var install = new Install();
         using var parent = Process.Start("sleep", "1");
@@ -25,7 +25,7 @@ public class ExeUpdateTests
     }
 
     [Fact]
-    public async Task U4_ChecksumMismatchLeavesTheTargetAndRemovesTheDownload()
+    public async Task ChecksumMismatchLeavesTheTargetAndRemovesTheDownload()
     {
         var install = new Install();
 
@@ -37,7 +37,7 @@ public class ExeUpdateTests
     }
 
     [Fact]
-    public async Task U6_ANewLauncherThatCrashesIsRolledBack()
+    public async Task ANewLauncherThatCrashesIsRolledBack()
     {
         var install = new Install();
         var crashing = Encoding.UTF8.GetBytes(Install.Crashing);

@@ -91,7 +91,7 @@ internal sealed class Install
         return (process.ExitCode, await stderr);
     }
 
-    /// <summary>U8: a failure is reported by its code on stderr and in the log.</summary>
+    /// <summary>A failure is reported by its code on stderr and in the log.</summary>
     public void AssertFailed((int ExitCode, string Stderr) run, int exitCode, string code)
     {
         Assert.Equal(exitCode, run.ExitCode);

@@ -10,7 +10,7 @@ public class RuleTests
     [InlineData(2, "UPDATE_HOST_NOT_ALLOWED", "--url https://updates.invalid/x.exe --sha256 {sha} --target {target}")]
     [InlineData(2, "UPDATE_HOST_NOT_ALLOWED", "--url https://127.0.0.1/x.exe --sha256 {sha} --target {target}")]
     [InlineData(3, "UPDATE_TARGET_NOT_FOUND", "--url https://localhost/x.exe --sha256 {sha} --target {target}.missing")]
-    public async Task U3_ABadCallIsRefused(int exitCode, string code, string args)
+    public async Task ABadCallIsRefused(int exitCode, string code, string args)
     {
         var install = new Install();
         var run = await install.RunAsync(args

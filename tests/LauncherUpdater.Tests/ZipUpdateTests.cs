@@ -3,7 +3,7 @@ using Xunit;
 public class ZipUpdateTests
 {
     [Fact]
-    public async Task U2_AppliesAZipWhoseLauncherSitsInANestedFolder()
+    public async Task AppliesAZipWhoseLauncherSitsInANestedFolder()
     {
         var install = new Install();
         var updaterDll = Path.Combine(install.Dir, "LauncherUpdater.dll");
@@ -30,7 +30,7 @@ public class ZipUpdateTests
     [InlineData("/evil.txt")]
     [InlineData("C:/evil.txt")]
     [InlineData(null)]
-    public async Task U5_AnUnsafeOrCorruptZipIsRejectedBeforeExtraction(string? entry)
+    public async Task AnUnsafeOrCorruptZipIsRejectedBeforeExtraction(string? entry)
     {
         var install = new Install();
         var zip = entry is null
@@ -46,7 +46,7 @@ public class ZipUpdateTests
     }
 
     [Fact]
-    public async Task U7_APackageWithoutTheLauncherRestoresTheBackup()
+    public async Task APackageWithoutTheLauncherRestoresTheBackup()
     {
         var install = new Install();
         var zip = Install.Zip(("readme.txt", "no launcher here"));
