@@ -1568,8 +1568,7 @@ public partial class LoginWindow : Window
             return false;
         }
 
-        var normalized = email.Trim();
-        return System.Text.RegularExpressions.Regex.IsMatch(normalized, @"^[^\s@]+@[^\s@]+\.[^\s@]+$");
+        return Regex.IsMatch(email.Trim(), @"^[^\s@]+@[^\s@]+\.[^\s@]+$");
     }
 
     private void LoadRememberedLogin()
@@ -1620,8 +1619,7 @@ public partial class LoginWindow : Window
 
             if (!File.Exists(_updateAttemptPath)) return;
 
-            var value = File.ReadAllText(_updateAttemptPath).Trim();
-            _updateAttemptVersion = value;
+            _updateAttemptVersion = File.ReadAllText(_updateAttemptPath).Trim();
             App.Log("Loaded update attempt stamp: " + _updateAttemptVersion);
         }
         catch (Exception ex)
@@ -1658,8 +1656,7 @@ public partial class LoginWindow : Window
         try
         {
             if (!File.Exists(_updaterStampPath)) return;
-            var value = File.ReadAllText(_updaterStampPath).Trim();
-            _installedUpdaterVersion = value;
+            _installedUpdaterVersion = File.ReadAllText(_updaterStampPath).Trim();
             App.Log("Loaded updater stamp: " + _installedUpdaterVersion);
         }
         catch (Exception ex)
